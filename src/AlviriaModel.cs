@@ -60,8 +60,8 @@ public class AlviriaModel
     {
         var model = new AlviriaModel { Name = name };
         using var r = new BinaryReader(File.OpenRead(path));
-        // If the file is shorter than 4 bytes, fewer bytes are read and this check fails.
-        if (System.Text.Encoding.ASCII.GetString(r.ReadBytes(4)) != "ALVIRIA1")
+        // If the file is shorter than the 8-byte tag, fewer bytes are read and this check fails.
+        if (System.Text.Encoding.ASCII.GetString(r.ReadBytes(8)) != "ALVIRIA1")
         {
             throw new InvalidDataException(path + " is not a ALVIRIA1 file");
         }

@@ -182,6 +182,7 @@ namespace M2Browning
             try { Place(); } catch (System.Exception ex) { Plugin.Log.LogError("Could not place the M2: " + ex); }
 
             barrelMat = barrelRenderer != null && barrelRenderer.sharedMaterials.Length > 0 ? barrelRenderer.sharedMaterials[0] : null;
+            if (barrelMat != null) ModAssets.EnableEmission(barrelMat);
             if (flashRenderer != null) flashRenderer.sharedMaterial = ModAssets.EmissiveUnlit(new Color(1f, 0.75f, 0.3f), 60f);
 
             if (trigger != null)
