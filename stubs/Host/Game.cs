@@ -141,6 +141,7 @@ namespace Host
 
             // The game's own save: credits and unlocked upgrades, whose prefabs spawn again.
             Terminal.groupCredits = ES3.Load("GroupCredits", save, Terminal.groupCredits);
+            unlockables.unlockables.ForEach(u => u.hasBeenUnlockedByPlayer = false);
             foreach (var name in ES3.Load("UnlockedShipObjects", save, "").Split('|', StringSplitOptions.RemoveEmptyEntries))
             {
                 int id = unlockables.unlockables.FindIndex(u => u.unlockableName == name);
@@ -428,7 +429,7 @@ namespace Host
             var held = Me.currentlyHeldObjectServer;
             float x = Me.gameplayCamera.transform.localEulerAngles.x;
             Engine.Print($"Credits ${Terminal.groupCredits}; ship {(Round.shipHasLanded ? "landed" : "in orbit")}");
-            Engine.Print($"Player 0 at {Me.transform.position}, look yaw {Me.thisPlayerBody.eulerAngles.y:F0} pitch {-(x > 180f ? x - 360f : x):F0}, " +
+            Engine.Print($"Player 0 at {Me.transform.position}, look yaw {Me.thisPlayerBody.eulerAngles.y:F0} pitch {(x > 180f ? 360f - x : -x) + 0f:F0}, " +
                          $"health {Me.health}{(Me.isPlayerDead ? " (dead)" : "")}, holding {(held != null ? held.itemProperties.itemName : "nothing")}");
             foreach (var item in Object.FindObjectsOfType<GrabbableObject>().Where(g => g.playerHeldBy == null))
             {

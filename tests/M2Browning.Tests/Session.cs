@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using Host;
+using Stubs;
+using Xunit;
+
+namespace M2Browning.Tests;
+
+[CollectionDefinition("Game", DisableParallelization = true)]
+public class GameCollection : ICollectionFixture<Loaded> { }
+
+// The plugin and Harmony, loaded once for the whole run as the example host loads them.
+public class Loaded
+{
+    public static readonly List<string> Log = new();
+    public static readonly List<string> LoadLog;
+    public static readonly string NoConfig = Path.Combine(AppContext.BaseDirectory, "absent.cfg");
+
+    static Loaded()
+    {
+        Engine.Output = Log.Add;
+        Game.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "M2Browning.dll"), NoConfig);
+        new Game(); // the gunfire is cut on the first frame
+        LoadLog = Log.ToList();
+    }
+}
+
+// A new scene of the example host for each test, with the .cfg defaults and 5000 credits.
+[Collection("Game")]
+public abstract class Session : IDisposable
+{
+    protected Game game;
+    protected readonly string save = "test-" + Guid.NewGuid().ToString("N");
+
+    protected Session()
+    {
+        _ = Loaded.LoadLog;
+        ModConfig.Bind(new ConfigFile(Loaded.NoConfig));
+        game = new Game(save, 5000);
+        Log.Clear();
+    }
+
+    protected static List<string> Log => Loaded.Log;
+    protected static M2Turret Gun => M2Turret.Instance;
+    protected void Run(params string[] lines) { foreach (var line in lines) game.Run(line); }
+    protected void BuyM2() => Run("terminal buy m2", "terminal confirm");
+    // Bought, landed and manned, looking level out of the door.
+    protected void Man() { BuyM2(); Run("land", "goto door", "look 0 30", "interact", "look 0 0"); }
+    protected static bool Logged(string text) => Log.Any(l => l.Contains(text));
+
+    public void Dispose() => File.Delete(save + ".es3");
+}
