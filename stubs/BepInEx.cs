@@ -50,11 +50,9 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
-        public string ConfigFilePath { get; }
 
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))

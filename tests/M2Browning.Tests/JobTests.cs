@@ -12,7 +12,6 @@ namespace M2Browning.Tests;
 // One test a job of ../shared/JOBS.md, through the plugin as the example host loads and drives it.
 public class JobTests : Session
 {
-    static EnemyAI Enemy(string name) => Object.FindObjectsOfType<EnemyAI>().First(e => e.enemyType.enemyName == name);
 
     [Fact]
     public void J1_LoadsModelsSoundsContentAndAllPatchGroups()

@@ -11,7 +11,6 @@ namespace M2Browning.Tests;
 // The rules and error paths that the jobs rest on, grouped by part.
 public class RuleTests : Session
 {
-    static EnemyAI Enemy(string name) => Object.FindObjectsOfType<EnemyAI>().First(e => e.enemyType.enemyName == name);
     static string Assets => Path.Combine(AppContext.BaseDirectory, "assets");
 
     // ---- mounting ----

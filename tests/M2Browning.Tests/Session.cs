@@ -50,6 +50,7 @@ public abstract class Session : IDisposable
     // Bought, landed and manned, looking level out of the door.
     protected void Man() { BuyM2(); Run("land", "goto door", "look 0 30", "interact", "look 0 0"); }
     protected static bool Logged(string text) => Log.Any(l => l.Contains(text));
+    protected static EnemyAI Enemy(string name) => UnityEngine.Object.FindObjectsOfType<EnemyAI>().First(e => e.enemyType.enemyName == name);
 
     public void Dispose() => File.Delete(save + ".es3");
 }
