@@ -301,11 +301,13 @@ namespace Host
         static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
         static Vector3 V(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
 
+        // Player 0's view pitch in degrees, up positive.
+        float Pitch => Mathf.DeltaAngle(Me.gameplayCamera.transform.localEulerAngles.x, 0f);
+
         // Through the player's own look input: yaw in degrees, pitch in degrees with up positive.
         void Look(float yaw, float pitch)
         {
-            float x = Me.gameplayCamera.transform.localEulerAngles.x;
-            Me.lookInput = new Vector2(Mathf.DeltaAngle(Me.thisPlayerBody.eulerAngles.y, yaw), pitch + (x > 180f ? x - 360f : x));
+            Me.lookInput = new Vector2(Mathf.DeltaAngle(Me.thisPlayerBody.eulerAngles.y, yaw), pitch - Pitch);
             Frame();
             Me.lookInput = default;
         }
@@ -427,9 +429,8 @@ namespace Host
         void Status()
         {
             var held = Me.currentlyHeldObjectServer;
-            float x = Me.gameplayCamera.transform.localEulerAngles.x;
             Engine.Print($"Credits ${Terminal.groupCredits}; ship {(Round.shipHasLanded ? "landed" : "in orbit")}");
-            Engine.Print($"Player 0 at {Me.transform.position}, look yaw {Me.thisPlayerBody.eulerAngles.y:F0} pitch {(x > 180f ? 360f - x : -x) + 0f:F0}, " +
+            Engine.Print($"Player 0 at {Me.transform.position}, look yaw {Me.thisPlayerBody.eulerAngles.y:F0} pitch {Pitch + 0f:F0}, " +
                          $"health {Me.health}{(Me.isPlayerDead ? " (dead)" : "")}, holding {(held != null ? held.itemProperties.itemName : "nothing")}");
             foreach (var item in Object.FindObjectsOfType<GrabbableObject>().Where(g => g.playerHeldBy == null))
             {
