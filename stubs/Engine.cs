@@ -55,12 +55,11 @@ namespace Stubs
             foreach (var go in Objects.Where(g => g.transform.parent == null && !g.dontDestroy).ToList()) Object.Destroy(go);
         }
 
-        internal static CoroutineState Start(MonoBehaviour owner, IEnumerator routine)
+        internal static void Start(MonoBehaviour owner, IEnumerator routine)
         {
             var co = new CoroutineState { Owner = owner, Routine = routine };
             coroutines.Add(co);
             Step(co);
-            return co;
         }
 
         static void Step(CoroutineState co)

@@ -223,7 +223,11 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => new Coroutine(Engine.Start(this, routine));
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            Engine.Start(this, routine);
+            return new Coroutine();
+        }
     }
 
     public class ScriptableObject : Object
@@ -288,10 +292,7 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 
-    public sealed class Coroutine
-    {
-        internal Coroutine(object state) { }
-    }
+    public sealed class Coroutine { }
 
     public sealed class WaitForSeconds
     {
