@@ -49,6 +49,7 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
+        static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
         public ConfigFile(string path)
@@ -71,7 +72,13 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T> { Value = defaultValue };
             if (values.TryGetValue(section + "." + key, out var text))
-                entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            {
+                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    Log.LogWarning($"[{section}] {key} = {text} can't be read as {typeof(T).Name}; keeping the default {defaultValue}.");
+                }
+            }
             return entry;
         }
     }

@@ -386,6 +386,7 @@ namespace Host
                     p.TeleportPlayer(new Vector3(-2f * n, -50f, 0f));
                     Engine.Print($"{p.playerUsername} left");
                     break;
+                case "goto": p.TeleportPlayer(V(values, 0)); break;
                 case "die": p.DamagePlayer(p.health); break;
                 case "send":
                     var op = (Op)Enum.Parse(typeof(Op), values[0], true);
@@ -440,7 +441,8 @@ namespace Host
             foreach (var e in Object.FindObjectsOfType<EnemyAI>())
                 Engine.Print($"Enemy {e.enemyType.enemyName} at {e.transform.position}: HP {e.enemyHP}{(e.isEnemyDead ? ", dead" : "")}");
             var gun = M2Turret.Instance;
-            Engine.Print(gun == null ? "M2: none" : $"M2 at {gun.transform.position}: gunner {gun.gunner}, rounds {gun.ammo}, heat {gun.heat:F2}{(gun.overheated ? " (overheated)" : "")}");
+            Engine.Print(gun == null ? "M2: none" : $"M2 at {gun.transform.position}: gunner {gun.gunner}, rounds {gun.ammo}, heat {gun.heat:F2}{(gun.overheated ? " (overheated)" : "")}, " +
+                $"aim yaw {Mathf.DeltaAngle(0f, gun.yawPart.localEulerAngles.y):F0} pitch {Mathf.DeltaAngle(gun.pitchPart.localEulerAngles.x, 0f) + 0f:F0}");
         }
     }
 }
