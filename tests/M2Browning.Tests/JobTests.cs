@@ -20,7 +20,7 @@ public class JobTests : Session
         foreach (var model in new[] { "m2_mount", "m2_gun", "m2_barrel", "m2_ammo" })
             Assert.Contains($"[Info   :M2Browning] Loaded model {model}: 24 verts", log);
         Assert.Contains("[Info   :M2Browning] Loaded gunfire: loop 23.1s, tail 1.1s", log);
-        Assert.Contains("[Info   :M2Browning] M2Browning 1.0.0 loaded. Upgrade $850, ammo $100 per can.", log);
+        Assert.Contains("[Info   :M2Browning] M2Browning 1.0.0 loaded. Upgrade $850, ammo $120 per can.", log);
         Assert.DoesNotContain(log, l => l.Contains("failed") || l.Contains("Error"));
         foreach (var clip in new[] { ModAssets.DryClick, ModAssets.Hiss, ModAssets.Clunk })
         {
@@ -36,16 +36,13 @@ public class JobTests : Session
     [Fact]
     public void J2_CfgValuesTakeEffectAndMissingOnesKeepTheirDefault()
     {
-        var cfg = Path.Combine(Path.GetTempPath(), save + ".cfg");
-        File.WriteAllText(cfg, "[Store]\nUpgradePrice = 1234\n\n[Damage]\nFriendlyFire = false\n");
-        ModConfig.Bind(new ConfigFile(cfg));
-        File.Delete(cfg);
-        game = new Game(save, 5000);
-        Run("terminal store", "terminal buy m2", "terminal confirm");
-        Assert.True(Logged("* M2 Browning .50 Cal  //  Price: $1234"));
-        Assert.Equal(5000 - 1234, game.Terminal.groupCredits);
-        Assert.False(ModConfig.FriendlyFire.Value);
-        Assert.Equal(100, Gun.ammo);
+        Run("terminal store");
+        Assert.True(Logged("* M2 ammo can  //  Price: $120"));
+        Assert.True(Logged("* M2 Browning .50 Cal  //  Price: $850"));
+        BuyM2();
+        Run("terminal buy ammo", "terminal confirm", "goto door", "grab", "look 0 30", "interact");
+        Assert.Equal(5000 - 850 - 120, game.Terminal.groupCredits);
+        Assert.Equal(150, Gun.ammo);
     }
 
     [Fact]
@@ -54,8 +51,9 @@ public class JobTests : Session
         var prefabs = game.Network.NetworkConfig.Prefabs;
         Assert.True(prefabs.Contains(Content.TurretPrefab));
         Assert.True(prefabs.Contains(Content.AmmoItem.spawnPrefab));
-        Run("player 1 join", "player 2 join", "player 1 send Aim 10 0");
-        Assert.True(Logged("[to client 2] Aim 10 0"));
+        BuyM2();
+        Run("land", "player 1 join", "player 1 send MountRequest 1");
+        Assert.True(Logged("[to client 1] State 1 100 0 False Mounted"));
     }
 
     [Fact]
@@ -88,7 +86,7 @@ public class JobTests : Session
     public void J6_AmmoCansAreChargedDeliveredGrabbableAndScannable()
     {
         Run("terminal buy ammo 3", "terminal confirm");
-        Assert.Equal(4700, game.Terminal.groupCredits);
+        Assert.Equal(5000 - 3 * 120, game.Terminal.groupCredits);
         var cans = Object.FindObjectsOfType<AmmoCanItem>();
         Assert.Equal(3, cans.Length);
         var scan = cans[0].GetComponentInChildren<ScanNodeProperties>();
@@ -181,7 +179,7 @@ public class JobTests : Session
         BuyM2();
         Run("terminal buy ammo", "terminal confirm", "goto door", "grab", "look 0 30", "interact");
         Assert.True(Logged("[Hover] Load ammo can (100 rds) : [E]"));
-        Assert.Equal(200, Gun.ammo);
+        Assert.Equal(150, Gun.ammo);
         Assert.Empty(Object.FindObjectsOfType<AmmoCanItem>());
         Assert.True(Logged("[Sound] M2_Clunk"));
     }

@@ -16,18 +16,18 @@ public class RuleTests : Session
     // ---- mounting ----
 
     [Fact]
-    public void MountIsRefusedInOrbitAndWhileAnotherValidPlayerIsOnIt()
+    public void TheHostRefusesAMountInOrbitAndWhileAnotherValidPlayerIsOnIt()
     {
         BuyM2();
-        Run("goto door", "look 0 30", "interact");
+        Run("player 1 join", "player 2 join", "player 1 send MountRequest 1", "goto door", "look 0 30", "interact");
         Assert.True(Logged("[Hover] M2 (land first)"));
         Assert.Equal(-1, Gun.gunner);
-        Run("land", "player 1 join", "player 1 send MountRequest 1", "interact");
+        Run("land", "player 1 send MountRequest 1", "player 2 send MountRequest 2", "interact");
         Assert.True(Logged("[Hover] M2 in use"));
         Assert.Equal(1, Gun.gunner);
         game.Players[1].isPlayerDead = true;
-        Gun.HostOnMountRequest(0);
-        Assert.Equal(0, Gun.gunner);
+        Run("player 2 send MountRequest 2");
+        Assert.Equal(2, Gun.gunner);
     }
 
     [Fact]
@@ -149,14 +149,14 @@ public class RuleTests : Session
     [Fact]
     public void LoadingStopsAtMaxRoundsAndAFullGunSaysSo()
     {
-        ModConfig.MaxRounds.Value = 150;
+        ModConfig.MaxRounds.Value = 130;
         BuyM2();
         Run("terminal buy ammo 2", "terminal confirm", "goto door", "grab", "look 0 30", "interact");
-        Assert.Equal(150, Gun.ammo);
+        Assert.Equal(130, Gun.ammo);
         Run("grab", "interact");
         Assert.True(Logged("[Tip] M2 full"));
         Assert.IsType<AmmoCanItem>(game.Players[0].currentlyHeldObjectServer);
-        Assert.Equal(150, Gun.ammo);
+        Assert.Equal(130, Gun.ammo);
     }
 
     // ---- placement ----
@@ -195,8 +195,6 @@ public class RuleTests : Session
     [Fact]
     public void AGunfireFileTooShortToCutIsKeptWhole()
     {
-        Assert.Equal(23.1f, ModAssets.FireLoop.length, 1);
-        Assert.Equal(1.1f, ModAssets.FireTail.length, 1);
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), save)).FullName;
         var frame = new byte[144];
         new byte[] { 0xFF, 0xFB, 0x18, 0xC0 }.CopyTo(frame, 0);

@@ -12,23 +12,25 @@ namespace M2Browning.Tests;
 [CollectionDefinition("Game", DisableParallelization = true)]
 public class GameCollection : ICollectionFixture<Loaded> { }
 
-// The plugin and Harmony, loaded once for the whole run as the example host loads them.
+// The plugin and Harmony, loaded once for the whole run as the example host loads them. The run's .cfg
+// sets two values off their defaults and lacks the rest.
 public class Loaded
 {
     public static readonly List<string> Log = new();
     public static readonly List<string> LoadLog;
-    public static readonly string NoConfig = Path.Combine(AppContext.BaseDirectory, "absent.cfg");
+    public static readonly string Config = Path.Combine(AppContext.BaseDirectory, "run.cfg");
 
     static Loaded()
     {
         Engine.Output = Log.Add;
-        Game.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "M2Browning.dll"), NoConfig);
+        File.WriteAllText(Config, "[Store]\nAmmoPrice = 120\n\n[Ammo]\nRoundsPerCan = 50\n");
+        Game.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "M2Browning.dll"), Config);
         new Game(); // the gunfire is cut on the first frame
         LoadLog = Log.ToList();
     }
 }
 
-// A new scene of the example host for each test, with the .cfg defaults and 5000 credits.
+// A new scene of the example host for each test, with the run's .cfg values and 5000 credits.
 [Collection("Game")]
 public abstract class Session : IDisposable
 {
@@ -38,7 +40,7 @@ public abstract class Session : IDisposable
     protected Session()
     {
         _ = Loaded.LoadLog;
-        ModConfig.Bind(new ConfigFile(Loaded.NoConfig));
+        ModConfig.Bind(new ConfigFile(Loaded.Config));
         game = new Game(save, 5000);
         Log.Clear();
     }
