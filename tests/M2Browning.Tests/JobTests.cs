@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Host;
 using UnityEngine;
