@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
@@ -12,12 +13,16 @@ namespace M2Browning;
 // Numpad 3: spawn a Keeper ahead of the M2, facing it. Numpad 4: same with an Old Bird.
 public static class DebugKeys
 {
+    // Each enemy type's nest requirement as it was before the first spawn still waiting for its restore.
+    static readonly Dictionary<EnemyType, bool> savedNest = new Dictionary<EnemyType, bool>();
+
     // Puts the enemy type's nest requirement back after a short delay.
     static IEnumerator RestoreNest(EnemyType type, bool value)
     {
         // Two seconds is the delay before the enemy type's saved flag is written back.
         yield return new WaitForSeconds(2f);
         type.requireNestObjectsToSpawn = value;
+        savedNest.Remove(type);
     }
 
     /// <summary>
@@ -97,8 +102,12 @@ public static class DebugKeys
                 else
                 {
                     // The current value is saved before clearing it, so RestoreNest puts back what
-                    // was there rather than a fixed value.
-                    var nest = type.requireNestObjectsToSpawn;
+                    // was there rather than a fixed value. While an earlier spawn's restore is still
+                    // waiting, the flag is already cleared, so the value that spawn saved is used.
+                    if (!savedNest.TryGetValue(type, out var nest))
+                    {
+                        nest = savedNest[type] = type.requireNestObjectsToSpawn;
+                    }
                     type.requireNestObjectsToSpawn = false;
                     RoundManager.Instance.SpawnEnemyGameObject(pos, Quaternion.LookRotation(-dir).eulerAngles.y, -1, type);
                     Runner.Run(RestoreNest(type, nest));

@@ -232,5 +232,9 @@ public class JobTests : Session
         Run("key numpad2", "key numpad5");
         Assert.Equal(6000, game.Terminal.groupCredits);
         Assert.True(game.Round.shipHasLanded);
+        var oldBird = BigGame.FindType<RadMechAI>(game.Round);
+        oldBird.requireNestObjectsToSpawn = true;
+        Run("key numpad4", "wait 1", "key numpad4", "wait 2.5");
+        Assert.True(oldBird.requireNestObjectsToSpawn);
     }
 }
