@@ -283,8 +283,8 @@ namespace M2Browning
                 var w = Net.Begin(Op.LoadAmmo);
                 int who = Net.PlayerIndex(p);
                 w.WriteValueSafe(in who);
-                ulong slotted = slot >= 0 ? 0UL : dropId;  // already despawned, nothing left to find in the scene
-                w.WriteValueSafe(in slotted);
+                ulong dropCanId = slot >= 0 ? 0UL : dropId;  // already despawned, nothing left to find in the scene
+                w.WriteValueSafe(in dropCanId);
                 Net.SendToHost(w);
             }
             else if (CanMountNow(p))
@@ -790,10 +790,10 @@ namespace M2Browning
                 if (pl != null && pl != shooter && h.collider.gameObject.layer == 3) // 3 = Player
                 {
                     if (!pl.isPlayerControlled || pl.isPlayerDead || !ModConfig.FriendlyFire.Value) continue;
-                    var whoHit = Net.Begin(Op.HitPlayer);
+                    var w = Net.Begin(Op.HitPlayer);
                     int idx = Net.PlayerIndex(pl); int dmg = ModConfig.PlayerDamagePerBullet.Value;
-                    whoHit.WriteValueSafe(in idx); whoHit.WriteValueSafe(in dmg); whoHit.WriteValueSafe(in dir);
-                    Net.Broadcast(whoHit);
+                    w.WriteValueSafe(in idx); w.WriteValueSafe(in dmg); w.WriteValueSafe(in dir);
+                    Net.Broadcast(w);
                     end = h.point;
                     hitSomething = true;
                     break;

@@ -69,12 +69,12 @@ namespace M2Browning
                 var gun = M2Turret.Instance;
                 switch (op)
                 {
-                    case Op.MountRequest: r.ReadValueSafe(out int ws); if (host && gun != null) gun.HostOnMountRequest(ws); break;
-                    case Op.Dismount: r.ReadValueSafe(out int ws2); if (host && gun != null) gun.HostOnDismount(ws2); break;
+                    case Op.MountRequest: r.ReadValueSafe(out int mountingPlayer); if (host && gun != null) gun.HostOnMountRequest(mountingPlayer); break;
+                    case Op.Dismount: r.ReadValueSafe(out int leavingPlayer); if (host && gun != null) gun.HostOnDismount(leavingPlayer); break;
                     case Op.State:
-                        r.ReadValueSafe(out int st); r.ReadValueSafe(out int ws3); r.ReadValueSafe(out float heat);
-                        r.ReadValueSafe(out bool armed); r.ReadValueSafe(out byte reason);
-                        if (gun != null) gun.OnState(st, ws3, heat, armed, (StateReason)reason);
+                        r.ReadValueSafe(out int newGunner); r.ReadValueSafe(out int hostAmmo); r.ReadValueSafe(out float heat);
+                        r.ReadValueSafe(out bool overheated); r.ReadValueSafe(out byte reason);
+                        if (gun != null) gun.OnState(newGunner, hostAmmo, heat, overheated, (StateReason)reason);
                         else if (!warnedNoGun) { warnedNoGun = true; Plugin.Log.LogWarning("Host says there's an M2, but it hasn't spawned here"); }
                         break;
                     case Op.Aim:
@@ -97,16 +97,16 @@ namespace M2Browning
                         M2Turret.OnHitPlayer(target, dmg, dir);
                         break;
                     case Op.BigHit:
-                        r.ReadValueSafe(out ulong netId); r.ReadValueSafe(out int dmg2);
-                        if (host) BigGame.HostOnBigHit(netId, dmg2);
+                        r.ReadValueSafe(out ulong enemyId); r.ReadValueSafe(out int bullets);
+                        if (host) BigGame.HostOnBigHit(enemyId, bullets);
                         break;
                     case Op.Boom:
                         r.ReadValueSafe(out Vector3 at);
                         BigGame.OnBoom(at);
                         break;
                     case Op.LoadAmmo:
-                        r.ReadValueSafe(out int cans); r.ReadValueSafe(out ulong plate);
-                        if (host && gun != null) gun.HostOnLoadAmmo(cans, plate);
+                        r.ReadValueSafe(out int loader); r.ReadValueSafe(out ulong dropCanId);
+                        if (host && gun != null) gun.HostOnLoadAmmo(loader, dropCanId);
                         break;
                 }
             }
