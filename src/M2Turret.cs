@@ -108,7 +108,7 @@ namespace M2Browning
 
             // --- player trigger ---
             var ms = new GameObject("ManSpot");
-            ms.layer = 9; // InteractableObject
+            ms.layer = Content.LayerInteractable;
             try { ms.tag = "InteractTrigger"; } catch { }
             ms.transform.SetParent(root.transform, false);
             var col = ms.AddComponent<BoxCollider>();
