@@ -936,9 +936,9 @@ namespace M2Browning
             if (tracerMat == null) tracerMat = ModAssets.EmissiveUnlit(new Color(1f, 0.55f, 0.15f), 25f);
             if (tracers.Count < 6)
             {
-                var tzgo = new GameObject("M2_Tracer");
-                tzgo.transform.SetParent(transform, false);
-                var lr = tzgo.AddComponent<LineRenderer>();
+                var go = new GameObject("M2_Tracer");
+                go.transform.SetParent(transform, false);
+                var lr = go.AddComponent<LineRenderer>();
                 lr.positionCount = 2;
                 lr.material = tracerMat;
                 lr.useWorldSpace = true;
@@ -949,24 +949,24 @@ namespace M2Browning
             Runner.Run(TracerRoutine(tracers[tracerNext++ % tracers.Count], from, to));
         }
 
-        static IEnumerator TracerRoutine(LineRenderer tzlr, Vector3 from, Vector3 to)
+        static IEnumerator TracerRoutine(LineRenderer lr, Vector3 from, Vector3 to)
         {
-            if (tzlr == null) yield break;
-            tzlr.enabled = true;
+            if (lr == null) yield break;
+            lr.enabled = true;
             float len = Vector3.Distance(from, to);
             var dir = (to - from) / Mathf.Max(0.01f, len);
             float t = 0f;
-            while (tzlr != null && t * 900f < len + 14f)
+            while (lr != null && t * 900f < len + 14f)
             {
                 float headD = Mathf.Min(len, t * 900f);
                 float tailD = Mathf.Max(0f, headD - 14f);
-                tzlr.SetPosition(0, from + dir * tailD);
-                tzlr.SetPosition(1, from + dir * headD);
-                tzlr.startWidth = 0.025f; tzlr.endWidth = 0.05f;
+                lr.SetPosition(0, from + dir * tailD);
+                lr.SetPosition(1, from + dir * headD);
+                lr.startWidth = 0.025f; lr.endWidth = 0.05f;
                 t += Time.deltaTime;
                 yield return null;
             }
-            if (tzlr != null) tzlr.enabled = false;
+            if (lr != null) lr.enabled = false;
         }
 
         static IEnumerator ImpactFlash(Vector3 at)
