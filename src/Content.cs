@@ -211,14 +211,12 @@ public static class Content
 
     static TerminalNode Confirm(TerminalNode n, TerminalKeyword confirm)
     {
-        var o = n.terminalOptions;
-        return o == null ? null : o.FirstOrDefault(o => o.noun == confirm)?.result;
+        return n.terminalOptions?.FirstOrDefault(o => o.noun == confirm)?.result;
     }
 
     static TerminalNode Deny(TerminalNode n, TerminalKeyword deny)
     {
-        var o = n.terminalOptions;
-        return o == null ? null : o.FirstOrDefault(o => o.noun == deny)?.result;
+        return n.terminalOptions?.FirstOrDefault(o => o.noun == deny)?.result;
     }
 
     static TerminalNode Clone(TerminalNode n, string name)
@@ -337,7 +335,7 @@ public static class Content
         // With bounds center y 0.1 and extents y 0.12, the offset is 0.12 - 0.1 + 0.02 = 0.04.
         item.verticalOffset = bounds.extents.y - bounds.center.y + 0.02f;
 
-        var grab = (GrabbableObject)pickable.AddComponent<AmmoCanItem>();
+        var grab = pickable.AddComponent<AmmoCanItem>();
         grab.itemProperties = item;
         grab.grabbable = true;
         grab.mainObjectRenderer = mr;
@@ -378,10 +376,9 @@ public static class Content
         var items = sor.allItemsList.itemsList.Where(i => i != null && i != AmmoItem).ToList();
         // The icon comes from an item named "Ammo", else "Boombox", else any non-scrap item with
         // an icon. With none found, nothing is borrowed.
-        var ammo = items.FirstOrDefault(i => i.itemName == "Ammo" && i.itemIcon != null) ??
-                   items.FirstOrDefault(i => !i.isScrap && i.itemIcon != null && i.itemName == "Boombox") ??
-                   items.FirstOrDefault(i => !i.isScrap && i.itemIcon != null);
-        var source = ammo;
+        var source = items.FirstOrDefault(i => i.itemName == "Ammo" && i.itemIcon != null) ??
+                     items.FirstOrDefault(i => !i.isScrap && i.itemIcon != null && i.itemName == "Boombox") ??
+                     items.FirstOrDefault(i => !i.isScrap && i.itemIcon != null);
         if (source == null) return;
         if (AmmoItem.itemIcon == null) AmmoItem.itemIcon = source.itemIcon;
         // Sounds come from "Toolbox" if it has a drop sound, else from the icon source. Only
