@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace M2Browning;
 
 /// <summary>

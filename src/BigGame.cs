@@ -1,7 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace M2Browning;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using BepInEx.Logging;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 namespace M2Browning
 {
     public static class Net
